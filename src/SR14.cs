@@ -202,9 +202,7 @@ namespace CDDownload
         //类对应 OpenComm
         public int SR14_OpenComm()
         {
-            SerialPortOpen();
-
-            return 0;
+            return SerialPortOpen();
         }
         //SR14 发送结构 Frame处理函数
         private int SR14_Frame(byte[] datain, int datasize)
