@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using CDDownload;
 using Xunit;
 
 namespace CDDownload.Tests
@@ -18,9 +17,9 @@ namespace CDDownload.Tests
             return Folder;
         }
 
-        static Process Start(string Folder, string File, string Args)
+        static Process Start(string File, string Args)
         {
-            ProcessStartInfo Info = new ProcessStartInfo(File, Args) { WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardOutput = true };
+            ProcessStartInfo Info = new ProcessStartInfo(File, Args) { UseShellExecute = false, RedirectStandardOutput = true };
             return Process.Start(Info);
         }
 
@@ -31,14 +30,13 @@ namespace CDDownload.Tests
             Environment.CurrentDirectory = TempFolder();
             Assert.Equal(1, new SR14("SR14 class", "test").SR14_OpenComm());
 
-            string Folder = TempFolder();
-            Environment.CurrentDirectory = Folder;
-            Process Line = Start(Folder, "socat", "pty,raw,echo=0,link=COM1 pty,raw,echo=0,link=SR14");
-            while (!File.Exists(Path.Combine(Folder, "COM1")) || !File.Exists(Path.Combine(Folder, "SR14")))
+            Environment.CurrentDirectory = TempFolder();
+            Process Line = Start("socat", "pty,raw,echo=0,link=COM1 pty,raw,echo=0,link=SR14");
+            while (!File.Exists("COM1") || !File.Exists("SR14"))
             {
                 Thread.Sleep(100);
             }
-            Process Device = Start(Folder, "mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SR14Device.exe") + "\" SR14 image.bin");
+            Process Device = Start("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SR14Device.exe") + "\" SR14 image.bin");
             try
             {
                 SR14 Reader = new SR14("SR14 class", "test");
@@ -49,7 +47,7 @@ namespace CDDownload.Tests
                 Reader.FirmwareCurrentFile = 2;
                 Assert.True(Reader.SR14_CD_ReadFirmwareBin(new MemoryStream(Firmware)));
                 Assert.Matches("^flash 1: 600 bytes at 0x71000, CRC [0-9A-F]{4} ok$", Device.StandardOutput.ReadLine());
-                Assert.Equal(Firmware, File.ReadAllBytes(Path.Combine(Folder, "image.bin")));
+                Assert.Equal(Firmware, File.ReadAllBytes("image.bin"));
 
                 Assert.Equal(0, Reader.SR14_ISO14443_REQA());
                 Assert.Equal(new byte[] { 0x83, 0x00, 0x01, 0x00 }, SR14.SerialPortData.Take(4).ToArray());
