@@ -26,7 +26,8 @@ namespace CDDownload
             else
             {
                 //Wake cards
-                Console.WriteLine("REQA: {0}", Reader.SR14_ISO14443_REQA());
+                Result = Reader.SR14_ISO14443_REQA();
+                Console.WriteLine("REQA: {0}", Result);
             }
             Reader.SerialPortClose();
             return Result;

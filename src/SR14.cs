@@ -34,7 +34,8 @@ namespace CDDownload
         private static byte SerialPortPacketLengthLSB;
         private static byte SerialPortPacketLengthMSB;
         private static byte SerialPortPacketLengthChecksum;
-        private static Boolean SerialPortDataValid;
+        private static volatile Boolean SerialPortDataValid;
+        private static Object SerialPortLock = new Object();    //Frame state: receiving thread and sender
 
         /// <summary> 
         /// 读取正在接收 
@@ -43,7 +44,7 @@ namespace CDDownload
         static SerialPort _serialPort; //串口 
 
         //Class Initialization
-        public SR14()
+        public SR14() : this("SR14 class", null)
         {
             Classname = "SR14 class";
         }
@@ -96,6 +97,7 @@ namespace CDDownload
                 if (_continue == false)
                 {
                     _continue = true;
+                    RecevingThread = new Thread(SerialPortReceive);
                     RecevingThread.Start();//开始投递访问共享数据的线程
                 }
                 return 0;
@@ -153,7 +155,7 @@ namespace CDDownload
                     if ((SerialPortPacketLengthChecksum == (SerialPortPacketLengthLSB ^ SerialPortPacketLengthMSB))
                         && (((SerialPortPacketLengthMSB << 8) + (SerialPortPacketLengthLSB)) <= SerialPortData.Length))
                     {
-                        SerialPortFrameStatus = 4;
+                        SerialPortFrameStatus = (SerialPortPacketLengthMSB << 8) + SerialPortPacketLengthLSB == 0 ? 5 : 4;
                     }
                     else
                     {
@@ -183,7 +185,11 @@ namespace CDDownload
 
                 try
                 {
-                    SerialPortDataParser(_serialPort.ReadByte());
+                    int data = _serialPort.ReadByte();
+                    lock (SerialPortLock)
+                    {
+                        SerialPortDataParser(data);
+                    }
                 }
                 catch
                 {
@@ -196,6 +202,7 @@ namespace CDDownload
         {
             _serialPort.Close();
             _continue = false;
+            if (RecevingThread.IsAlive) { RecevingThread.Join(); }
             return 0;
         }
         //SR14: OpenComm
@@ -229,17 +236,26 @@ namespace CDDownload
             {
                 return 1;
             }
+            int start = Environment.TickCount;
             do
             {
-                //Wait for data
+                //Wait for data, time out : 3s
+                if (Environment.TickCount - start > 3000)
+                {
+                    return -1;
+                }
+                Thread.Sleep(1);
             } while (SerialPortDataValid == false);
-            SerialPortDataValid = false;
-            for (i = 0; (i < SerialPortDataCount) && (i < datain.Length); i++)
+            lock (SerialPortLock)
             {
-                datain[i] = SerialPortData[i];
+                SerialPortDataValid = false;
+                for (i = 0; (i < SerialPortDataCount) && (i < datain.Length); i++)
+                {
+                    datain[i] = SerialPortData[i];
+                }
+                j = SerialPortDataCount;
+                SerialPortClearRing();
             }
-            j = SerialPortDataCount;
-            SerialPortClearRing();
 
             return j;
         }
@@ -287,7 +303,7 @@ namespace CDDownload
             //文件流读起始位置，读FirmwareLength个字节，读出来放到FirmwareBuffer字节数组里面
             try
             {
-                FileStream.Read(FirmwareBuffer, 0, FirmwareLength);
+                FileStream.CopyTo(new System.IO.MemoryStream(FirmwareBuffer));
             }
             catch
             {
@@ -357,7 +373,7 @@ namespace CDDownload
                 {
                     Cmd_FW_Packet[11 + j] = (byte)(FirmwareBuffer[j + (k * 256)] & 0xFF);
                 }
-                SR14_Frame(Cmd_FW_Packet, (11 + SegSize));
+                if (SR14_Frame(Cmd_FW_Packet, (11 + SegSize)) < 0) { return false; }
             }
 
             //Check CRC
@@ -380,7 +396,7 @@ namespace CDDownload
             Cmd_FW_Packet[9] = Flash;
 
 
-            SR14_Frame(Cmd_FW_Packet, 10);
+            if (SR14_Frame(Cmd_FW_Packet, 10) < 0) { return false; }
             return true;
         }
         //ISO14443_REQA
@@ -390,7 +406,7 @@ namespace CDDownload
             REQA_data_in[0] = 0x83;
             REQA_data_in[1] = 0x00;
             REQA_data_in[2] = 0x01;
-            SR14_Frame(REQA_data_in, 3);
+            if (SR14_Frame(REQA_data_in, 3) < 0) { return 1; }
 
             return 0;
         }
