@@ -265,9 +265,8 @@ namespace CDDownload
             int i;
             short crc;
             byte j;
-            int c = 0;
+            int c = offset;
 
-            c = offset;
             crc = preset;
             for (i = 0; i < length; i++)
             {
@@ -371,13 +370,12 @@ namespace CDDownload
                 Cmd_FW_Packet[10] = (byte)((SegSize >> 24) & 0xFF);
                 for (j = 0; j < SegSize; j++)
                 {
-                    Cmd_FW_Packet[11 + j] = (byte)(FirmwareBuffer[j + (k * 256)] & 0xFF);
+                    Cmd_FW_Packet[11 + j] = FirmwareBuffer[j + (k * 256)];
                 }
                 if (SR14_Frame(Cmd_FW_Packet, (11 + SegSize)) < 0) { return false; }
             }
 
             //Check CRC
-            TempCRC = 0xFFFF;
             TempCRC = SR14_CD_CRC16(0, FirmwareBuffer, FirmwareLength, (Int16)TempCRC);
 
             //Send command SPI_Firmware
